@@ -52,6 +52,7 @@ public partial class FileTransferWindow : Window
         InitializeComponent();
         _clientService = clientService;
         _targetId = targetId;
+        _clientService.ActivePeerId = _targetId;
 
         // These handlers must be removed in OnClosed, or the service keeps this closed window
         // alive and keeps calling into it.

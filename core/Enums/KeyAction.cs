@@ -1,0 +1,7 @@
+namespace FenraRio.Core.Enums;
+
+public enum KeyAction
+{
+    KeyDown,
+    KeyUp
+}

@@ -1,0 +1,41 @@
+using System;
+using System.Linq;
+using System.Windows;
+using FenraRio.App.Services;
+
+namespace FenraRio.App;
+
+public partial class App : Application
+{
+    /// <summary>
+    /// An --install start (from the install banner's elevation or from an update) installs, starts
+    /// the installed copy and exits before any window opens.
+    /// </summary>
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+
+        DispatcherUnhandledException += (s, args) => LoggerService.LogFatal("App", "Exceção não tratada na interface", args.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (s, args) => LoggerService.LogFatal("App", "Exceção não tratada", args.ExceptionObject as Exception);
+
+        if (e.Args.Contains("--install"))
+        {
+            if (InstallerService.PerformInstallationDirect())
+            {
+                System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo()
+                {
+                    FileName = InstallerService.InstalledExePath,
+                    UseShellExecute = true
+                });
+            }
+            else
+            {
+                MessageBox.Show("Não foi possível instalar o TELVINO Acesso Remoto. Veja o arquivo de log para detalhes.", "Erro na Instalação", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            Shutdown();
+            return;
+        }
+
+        new MainWindow().Show();
+    }
+}
