@@ -9,7 +9,7 @@ public partial class App : Application
 {
     /// <summary>
     /// An --install start (from the install banner's elevation or from an update) installs, starts
-    /// the installed copy and exits before any window opens.
+    /// the installed copy and exits before any window opens; a failed install is only logged.
     /// </summary>
     protected override void OnStartup(StartupEventArgs e)
     {
@@ -27,10 +27,6 @@ public partial class App : Application
                     FileName = InstallerService.InstalledExePath,
                     UseShellExecute = true
                 });
-            }
-            else
-            {
-                MessageBox.Show("Não foi possível instalar o TELVINO Acesso Remoto. Veja o arquivo de log para detalhes.", "Erro na Instalação", MessageBoxButton.OK, MessageBoxImage.Error);
             }
             Shutdown();
             return;

@@ -48,7 +48,9 @@ public class UpdateService
     {
         try
         {
-            string tempFile = Path.Combine(Path.GetTempPath(), $"FenraRio_update_{Guid.NewGuid():N}.exe");
+            // Same file name as this exe, since the installer copies itself under its own name.
+            string tempFile = Path.Combine(Path.GetTempPath(), "FenraRio_update", Path.GetFileName(Environment.ProcessPath ?? "FenraRio.App.exe"));
+            Directory.CreateDirectory(Path.GetDirectoryName(tempFile)!);
             using (var response = await _http.GetAsync(downloadUrl, HttpCompletionOption.ResponseHeadersRead))
             {
                 response.EnsureSuccessStatusCode();

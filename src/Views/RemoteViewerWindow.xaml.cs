@@ -465,6 +465,7 @@ public partial class RemoteViewerWindow : Window
         _clientService.OnScreenFrameReceived -= HandleScreenFrame;
         _clientService.OnMonitorListReceived -= HandleMonitorListReceived;
         _clientService.OnSessionClosed -= HandleSessionClosed;
+        _ = _clientService.CloseActiveSessionAsync();
         base.OnClosed(e);
         // The favourite prompt runs only after the timer is stopped and every client event is
         // unhooked, so a late frame or session-closed event cannot reach this window while the
