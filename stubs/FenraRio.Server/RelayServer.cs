@@ -126,8 +126,8 @@ internal sealed class Relay
             List<string> partners;
             lock (_pairs)
             {
-                partners = _pairs.Where(p => p.Host == code).Select(p => p.Controller)
-                    .Concat(_pairs.Where(p => p.Controller == code).Select(p => p.Host)).Distinct().ToList();
+                partners = _pairs.Where(p => p.Host == code || p.Controller == code)
+                    .Select(p => p.Host == code ? p.Controller : p.Host).Distinct().ToList();
                 _pairs.RemoveWhere(p => p.Host == code || p.Controller == code);
             }
             foreach (var partner in partners)
