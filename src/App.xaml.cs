@@ -15,7 +15,12 @@ public partial class App : Application
     {
         base.OnStartup(e);
 
-        DispatcherUnhandledException += (s, args) => LoggerService.LogFatal("App", "Exceção não tratada na interface", args.Exception);
+        // A throw in a UI handler is logged and the window stays open; the app keeps running.
+        DispatcherUnhandledException += (s, args) =>
+        {
+            LoggerService.LogFatal("App", "Exceção não tratada na interface", args.Exception);
+            args.Handled = true;
+        };
         AppDomain.CurrentDomain.UnhandledException += (s, args) => LoggerService.LogFatal("App", "Exceção não tratada", args.ExceptionObject as Exception);
 
         if (e.Args.Contains("--install"))
