@@ -419,7 +419,7 @@ namespace FenraRio.App
             {
                 // Eleva e pede a instalacao
                 InstallerService.ElevateProcess("--install");
-                App.Current.Shutdown();
+                ExitApplication();
             }
             else
             {
@@ -433,7 +433,7 @@ namespace FenraRio.App
                         FileName = InstallerService.InstalledExePath,
                         UseShellExecute = true
                     });
-                    App.Current.Shutdown();
+                    ExitApplication();
                 }
             }
         }

@@ -242,8 +242,20 @@ public class RemoteClientService
                 break;
             case MessageType.FileDownloadRequest when fromSessionPeer && _sessionAllowFiles:
                 string remotePath = packet.GetPayload<FileDownloadRequestPayload>().RemotePath;
-                RunInBackground(() => SendFileChunksAsync(MessageType.FileDownloadChunk, sender, remotePath, string.Empty, null),
-                    $"Falha ao enviar {remotePath} para {sender}");
+                RunInBackground(async () =>
+                {
+                    try
+                    {
+                        await SendFileChunksAsync(MessageType.FileDownloadChunk, sender, remotePath, string.Empty, null);
+                    }
+                    catch (Exception ex)
+                    {
+                        // The controller waits for an answer: the failure goes back as a listing error.
+                        await SendPacketAsync(NetworkPacket.Create(MessageType.FileListResponse, DeviceId, sender,
+                            new FileListResponsePayload { ErrorMessage = $"Não foi possível baixar '{remotePath}': {ex.Message}" }));
+                        throw;
+                    }
+                }, $"Falha ao enviar {remotePath} para {sender}");
                 break;
         }
     }

@@ -100,6 +100,6 @@ public class UpdateService
             UseShellExecute = true,
             Verb = "runas"
         });
-        System.Windows.Application.Current.Shutdown();
+        ((MainWindow)System.Windows.Application.Current.MainWindow).ExitApplication();
     }
 }

@@ -90,8 +90,8 @@ public partial class FileTransferWindow : Window
         {
             PrgTransfer.Value = 100;
             TxtStatus.Text = $"Arquivo '{fileName}' baixado com sucesso na pasta local!";
-            // Re-enables both buttons because a completed download is the only place the download
-            // button is turned back on.
+            // Re-enables both buttons; a remote error or a failed request also turns the download
+            // button back on.
             BtnDownloadFromRemote.IsEnabled = true;
             BtnSendToRemote.IsEnabled = true;
             
@@ -107,11 +107,6 @@ public partial class FileTransferWindow : Window
             var dirInfo = new DirectoryInfo(path);
             // A vanished or invalid folder leaves the current view and path unchanged.
             if (!dirInfo.Exists) return;
-
-            // The path is only updated after the folder is confirmed to exist, so the Up button
-            // always works from a real folder.
-            _currentLocalPath = dirInfo.FullName;
-            TxtLocalPath.Text = _currentLocalPath;
 
             var items = new List<FileItemViewModel>();
 
@@ -149,6 +144,10 @@ public partial class FileTransferWindow : Window
                 catch { /* Skip protected files */ }
             }
 
+            // The path is only updated once the folder has been listed, so an unreadable folder
+            // leaves the path, the list and the download target on the folder shown.
+            _currentLocalPath = dirInfo.FullName;
+            TxtLocalPath.Text = _currentLocalPath;
             ListLocalFiles.ItemsSource = items;
         }
         catch (Exception ex)
@@ -161,10 +160,12 @@ public partial class FileTransferWindow : Window
     {
         _ = Dispatcher.InvokeAsync(() =>
         {
-            // On a remote error the previous listing and remote path are kept.
+            // On a remote error the previous listing and remote path are kept; a failed download is
+            // reported this way too, so the download button is turned back on.
             if (!string.IsNullOrEmpty(response.ErrorMessage))
             {
                 MessageBox.Show(response.ErrorMessage, "Erro Remoto", MessageBoxButton.OK, MessageBoxImage.Warning);
+                BtnDownloadFromRemote.IsEnabled = true;
                 return;
             }
 
@@ -242,16 +243,25 @@ public partial class FileTransferWindow : Window
         BtnSendToRemote.IsEnabled = false;
         TxtStatus.Text = $"Enviando {localItem.Name}...";
 
-        await _clientService.SendFileInChunksAsync(localItem.FullPath, _currentRemotePath, (current, total) =>
+        try
         {
-            _ = Dispatcher.InvokeAsync(() =>
+            await _clientService.SendFileInChunksAsync(localItem.FullPath, _currentRemotePath, (current, total) =>
             {
-                // Unlike the download handler, this has no guard for a total of 0.
-                double percent = ((double)current / total) * 100.0;
-                PrgTransfer.Value = percent;
-                TxtStatus.Text = $"Enviando {localItem.Name}: {percent:0}% ({current}/{total} pacotes)";
+                _ = Dispatcher.InvokeAsync(() =>
+                {
+                    // Unlike the download handler, this has no guard for a total of 0.
+                    double percent = ((double)current / total) * 100.0;
+                    PrgTransfer.Value = percent;
+                    TxtStatus.Text = $"Enviando {localItem.Name}: {percent:0}% ({current}/{total} pacotes)";
+                });
             });
-        });
+        }
+        catch
+        {
+            // A failed send (no server, unreadable file) still goes to the app's log.
+            BtnSendToRemote.IsEnabled = true;
+            throw;
+        }
 
         // Runs once the chunked send completes; progress callbacks queued before it may still
         // overwrite this text.
@@ -279,8 +289,17 @@ public partial class FileTransferWindow : Window
         PrgTransfer.Value = 0;
 
         // Only the request is awaited; completion and re-enabling the button come later through
-        // HandleFileReceived.
-        await _clientService.RequestFileDownloadAsync(remoteItem.FullPath, _currentLocalPath);
+        // HandleFileReceived, or HandleRemoteFileList on a remote error.
+        try
+        {
+            await _clientService.RequestFileDownloadAsync(remoteItem.FullPath, _currentLocalPath);
+        }
+        catch
+        {
+            // A request that was never sent gets no answer; the failure still goes to the app's log.
+            BtnDownloadFromRemote.IsEnabled = true;
+            throw;
+        }
     }
 
     private void BtnRefresh_Click(object sender, RoutedEventArgs e)

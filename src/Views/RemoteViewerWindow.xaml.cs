@@ -16,6 +16,8 @@ public partial class RemoteViewerWindow : Window
 {
     private readonly RemoteClientService _clientService;
     private readonly string _targetId;
+    // Without the host's input permission the session is view-only: no mouse or keyboard is sent.
+    private readonly bool _allowInput;
     private bool _isScaleUniform = true;
     private int _frameCount;
     private DateTime _lastFrameTime = DateTime.UtcNow;
@@ -24,6 +26,8 @@ public partial class RemoteViewerWindow : Window
     private DateTime _lastFrameReceived = DateTime.UtcNow;
     private readonly System.Windows.Threading.DispatcherTimer _watchdogTimer = new();
     private int _reconnectAttempts = 0;
+    // The view last chosen in the selector (-1 = all screens); the host starts each session on 0.
+    private int _selectedMonitorIndex = 0;
 
     public RemoteViewerWindow(RemoteClientService clientService, string targetId, bool allowInput, bool allowFiles)
     {
@@ -31,6 +35,7 @@ public partial class RemoteViewerWindow : Window
 
         _clientService = clientService;
         _targetId = targetId;
+        _allowInput = allowInput;
 
         TxtPeerInfo.Text = $"Conectado a: {targetId}";
         BtnFiles.Visibility = allowFiles ? Visibility.Visible : Visibility.Collapsed;
@@ -84,14 +89,13 @@ public partial class RemoteViewerWindow : Window
                 try
                 {
                     var peerId = _targetId;
-                    // This asks the remote side to select monitor 0. If the technician had chosen
-                    // another monitor or the combined view, the selection falls back to the first
-                    // monitor after a stall.
+                    // This asks the remote side to select the view already chosen, which restarts
+                    // its capture without changing the technician's monitor or combined view.
                     await _clientService.SendPacketAsync(NetworkPacket.Create(
                         Core.Enums.MessageType.SelectMonitor,
                         _clientService.DeviceId,
                         peerId,
-                        new SelectMonitorPayload { SelectedMonitorIndex = 0 }
+                        new SelectMonitorPayload { SelectedMonitorIndex = _selectedMonitorIndex }
                     ));
                 }
                 catch
@@ -185,6 +189,7 @@ public partial class RemoteViewerWindow : Window
 
     private void ScreenDisplay_MouseMove(object sender, MouseEventArgs e)
     {
+        if (!_allowInput) return;
         // This guard keeps moves from being sent while the image has no layout size, which would
         // otherwise divide by zero.
         if (ScreenDisplay.ActualWidth <= 0 || ScreenDisplay.ActualHeight <= 0) return;
@@ -206,6 +211,7 @@ public partial class RemoteViewerWindow : Window
 
     private void ScreenDisplay_MouseDown(object sender, MouseButtonEventArgs e)
     {
+        if (!_allowInput) return;
         var pos = e.GetPosition(ScreenDisplay);
         double normalizedX = Math.Clamp(pos.X / ScreenDisplay.ActualWidth, 0, 1);
         double normalizedY = Math.Clamp(pos.Y / ScreenDisplay.ActualHeight, 0, 1);
@@ -231,6 +237,7 @@ public partial class RemoteViewerWindow : Window
 
     private void ScreenDisplay_MouseUp(object sender, MouseButtonEventArgs e)
     {
+        if (!_allowInput) return;
         var pos = e.GetPosition(ScreenDisplay);
         double normalizedX = Math.Clamp(pos.X / ScreenDisplay.ActualWidth, 0, 1);
         double normalizedY = Math.Clamp(pos.Y / ScreenDisplay.ActualHeight, 0, 1);
@@ -253,6 +260,7 @@ public partial class RemoteViewerWindow : Window
 
     private void ScreenDisplay_MouseWheel(object sender, MouseWheelEventArgs e)
     {
+        if (!_allowInput) return;
         var pos = e.GetPosition(ScreenDisplay);
         double normalizedX = Math.Clamp(pos.X / ScreenDisplay.ActualWidth, 0, 1);
         double normalizedY = Math.Clamp(pos.Y / ScreenDisplay.ActualHeight, 0, 1);
@@ -270,6 +278,7 @@ public partial class RemoteViewerWindow : Window
 
     private void RemoteViewerWindow_KeyDown(object sender, KeyEventArgs e)
     {
+        if (!_allowInput) return;
         // When Alt is held, WPF reports Key.System and puts the real key in SystemKey. Without
         // this swap, Alt combinations would all be sent as the same virtual key.
         int vk = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
@@ -283,6 +292,7 @@ public partial class RemoteViewerWindow : Window
 
     private void RemoteViewerWindow_KeyUp(object sender, KeyEventArgs e)
     {
+        if (!_allowInput) return;
         int vk = KeyInterop.VirtualKeyFromKey(e.Key == Key.System ? e.SystemKey : e.Key);
 
         _ = _clientService.SendKeyboardInputAsync(new KeyboardInputPayload
@@ -363,6 +373,7 @@ public partial class RemoteViewerWindow : Window
 
     private void UpdateActiveMonitorButton(int selectedIndex)
     {
+        _selectedMonitorIndex = selectedIndex;
         foreach (var child in MonitorSelectorPanel.Children)
         {
             // Buttons are matched by their integer Tag, so the combined-view button with Tag -1 is
@@ -401,14 +412,14 @@ public partial class RemoteViewerWindow : Window
             ScreenDisplay.Stretch = Stretch.Uniform;
             ScreenScrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
             ScreenScrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
-            BtnToggleScale.Content = "🔍 Ajustar Janela";
+            BtnToggleScale.Content = "🔍 Tamanho Real 1:1";
         }
         else
         {
             ScreenDisplay.Stretch = Stretch.None;
             ScreenScrollViewer.HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
             ScreenScrollViewer.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-            BtnToggleScale.Content = "🔍 Tamanho Real 1:1";
+            BtnToggleScale.Content = "🔍 Ajustar Janela";
         }
     }
 

@@ -80,10 +80,10 @@ public class FileTransferTests
     }
 
     [Fact]
-    public async Task Download_ArrivesByteForByte_WithProgress()
+    public async Task Download_ArrivesByteForByte_WithProgress_OrReportsAnError()
     {
         await using var relay = await TestRelay.StartAsync();
-        var (_, controller, _) = await StartSessionAsync(relay, allowFiles: true);
+        var (_, controller, lists) = await StartSessionAsync(relay, allowFiles: true);
         string remoteFile = Path.Combine(relay.NewFolder(), "baixar.bin");
         byte[] content = RandomBytes(600 * 1024);
         File.WriteAllBytes(remoteFile, content);
@@ -99,6 +99,9 @@ public class FileTransferTests
         Assert.Equal(content, File.ReadAllBytes(Path.Combine(localFolder, "baixar.bin")));
         Assert.True(progress[^1].Total > 1);
         Assert.Equal(progress[^1].Total, progress[^1].Current);
+
+        await controller.RequestFileDownloadAsync(remoteFile + ".nao-existe", localFolder);
+        Assert.NotNull((await lists.NextAsync()).ErrorMessage);
     }
 
     [Fact]
