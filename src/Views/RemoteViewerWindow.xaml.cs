@@ -82,19 +82,17 @@ public partial class RemoteViewerWindow : Window
             _reconnectAttempts++;
             TxtReconnectingStatus.Text = $"Conexão perdida com o computador remoto (sem resposta há {(int)elapsed}s). Tentando reconectar automaticamente (tentativa {_reconnectAttempts})...";
 
-            // The send runs off the UI thread so the timer tick never waits on the network. The
-            // peer id is copied into a local before the send.
+            // The send runs off the UI thread so the timer tick never waits on the network.
             _ = System.Threading.Tasks.Task.Run(async () =>
             {
                 try
                 {
-                    var peerId = _targetId;
                     // This asks the remote side to select the view already chosen, which restarts
                     // its capture without changing the technician's monitor or combined view.
                     await _clientService.SendPacketAsync(NetworkPacket.Create(
-                        Core.Enums.MessageType.SelectMonitor,
+                        MessageType.SelectMonitor,
                         _clientService.DeviceId,
-                        peerId,
+                        _targetId,
                         new SelectMonitorPayload { SelectedMonitorIndex = _selectedMonitorIndex }
                     ));
                 }
