@@ -24,18 +24,18 @@ public class FileItemViewModel
 
     private static string FormatBytes(long bytes)
     {
-        string[] Suffix = { "B", "KB", "MB", "GB", "TB" };
+        string[] suffixes = { "B", "KB", "MB", "GB", "TB" };
         int i = 0;
-        decimal dblBytes = bytes;
+        decimal size = bytes;
         // Divides while the rounded quotient is at least 1, so 1000 bytes becomes "1.0 KB"
         // (1000/1024 rounds to 1) and 500 stays "500.0 B".
-        while (Math.Round(dblBytes / 1024) >= 1)
+        while (Math.Round(size / 1024) >= 1)
         {
-            dblBytes /= 1024;
+            size /= 1024;
             i++;
         }
         // Values of 1024 TB or more would step past the suffix table.
-        return string.Format("{0:n1} {1}", dblBytes, Suffix[i]);
+        return string.Format("{0:n1} {1}", size, suffixes[i]);
     }
 }
 
