@@ -9,7 +9,7 @@ public class FileTransferTests
     /// <summary>
     /// A controller in an approved session with a host whose user granted files or not.
     /// </summary>
-    private static async Task<(RemoteClientService Host, RemoteClientService Controller, Inbox<FileListResponsePayload> Lists)> StartSessionAsync(TestRelay relay, bool allowFiles)
+    private static async Task<(RemoteClientService Controller, Inbox<FileListResponsePayload> Lists)> StartSessionAsync(TestRelay relay, bool allowFiles)
     {
         var host = await relay.ConnectAsync();
         var controller = await relay.ConnectAsync();
@@ -21,7 +21,7 @@ public class FileTransferTests
 
         await controller.RequestConnectionAsync(host.DeviceId);
         Assert.Equal(ConnectDecision.Aprovado, (await responses.NextAsync()).Decision);
-        return (host, controller, lists);
+        return (controller, lists);
     }
 
     private static byte[] RandomBytes(int length)
@@ -35,7 +35,7 @@ public class FileTransferTests
     public async Task Listing_GivesFoldersThenFiles_TheDrives_OrAnError()
     {
         await using var relay = await TestRelay.StartAsync();
-        var (_, controller, lists) = await StartSessionAsync(relay, allowFiles: true);
+        var (controller, lists) = await StartSessionAsync(relay, allowFiles: true);
         string folder = relay.NewFolder();
         File.WriteAllBytes(Path.Combine(folder, "a.txt"), new byte[5]);
         Directory.CreateDirectory(Path.Combine(folder, "z-pasta"));
@@ -62,7 +62,7 @@ public class FileTransferTests
     public async Task Upload_ArrivesByteForByte_InChunks()
     {
         await using var relay = await TestRelay.StartAsync();
-        var (_, controller, lists) = await StartSessionAsync(relay, allowFiles: true);
+        var (controller, lists) = await StartSessionAsync(relay, allowFiles: true);
         string localFile = Path.Combine(relay.NewFolder(), "envio.bin");
         byte[] content = RandomBytes(600 * 1024);
         File.WriteAllBytes(localFile, content);
@@ -83,7 +83,7 @@ public class FileTransferTests
     public async Task Download_ArrivesByteForByte_WithProgress_OrReportsAnError()
     {
         await using var relay = await TestRelay.StartAsync();
-        var (_, controller, lists) = await StartSessionAsync(relay, allowFiles: true);
+        var (controller, lists) = await StartSessionAsync(relay, allowFiles: true);
         string remoteFile = Path.Combine(relay.NewFolder(), "baixar.bin");
         byte[] content = RandomBytes(600 * 1024);
         File.WriteAllBytes(remoteFile, content);
@@ -108,7 +108,7 @@ public class FileTransferTests
     public async Task WithoutFileAccess_ListingIsRefused_AndUploadsWriteNothing()
     {
         await using var relay = await TestRelay.StartAsync();
-        var (_, controller, lists) = await StartSessionAsync(relay, allowFiles: false);
+        var (controller, lists) = await StartSessionAsync(relay, allowFiles: false);
         string localFile = Path.Combine(relay.NewFolder(), "envio.bin");
         File.WriteAllBytes(localFile, RandomBytes(10));
         string remoteFolder = relay.NewFolder();
